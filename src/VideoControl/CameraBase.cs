@@ -303,7 +303,7 @@ namespace VideoControl
 
         public virtual Bitmap SaveImage(int width, int height)
         {
-            return new Bitmap(0, 0);
+            return new Bitmap(1, 1);
         }
 
         // return the focus and brightness index values

@@ -109,12 +109,12 @@ namespace VideoControl
 
 		private float offsetx;
 		private float offsety;
-		private float[] pixelmicron;
+		private float[] pixelmicron = new float[10];
 		private bool scaleEnabled;
 		private bool savTrackballOn;
 		private System.Drawing.Point menuPoint;
 		private CommonTypesParms.drawingTool savedDrawingTool;
-		private CommonTypesParms.TestTimer videoTimer;
+		private CommonTypesParms.TestTimer videoTimer = new CommonTypesParms.TestTimer();
 		private ICImagingControl.VCDAbsoluteValueProperty AbsoluteValue;
 		private float AbsoluteValueMin;
 		private float AbsoluteValueMax;
