@@ -93,7 +93,8 @@ namespace TIS.Imaging
 		private VCDRangeProperty exposure, gain, wbBlue, wbRed;
 		private VCDAbsoluteValueProperty exposureAbs;
 		private VCDSwitchProperty wbAuto;
-		private readonly List<KeyValuePair<string, VCDRangeProperty>> ranges = new List<KeyValuePair<string, VCDRangeProperty>>();
+		/// <summary>The values the property dialog shows: a range or an absolute value by name.</summary>
+		private readonly List<KeyValuePair<string, VCDPropertyInterface>> shownValues = new List<KeyValuePair<string, VCDPropertyInterface>>();
 		private byte[] scene;
 		private Size frameSize = new Size( 1024, 768 );
 		private Bitmap shown;
@@ -120,6 +121,16 @@ namespace TIS.Imaging
 					avi.AddFrame( shown );
 				Invalidate();
 			};
+		}
+
+		protected override void Dispose( bool disposing )
+		{
+			if( disposing )
+			{
+				liveTimer.Dispose();
+				AviStopCapture();
+			}
+			base.Dispose( disposing );
 		}
 
 		public void BeginInit() { }
@@ -173,12 +184,15 @@ namespace TIS.Imaging
 		private void BuildTree( bool absoluteExposure )
 		{
 			VCDPropertyItems = new VCDPropertyItems();
-			ranges.Clear();
+			shownValues.Clear();
 			exposure = AddRange( "Exposure", Exposure, Value, new VCDRangeProperty( 1, 1000, 1, 100 ) );
 			VCDPropertyItems.Add( Exposure, Auto, Switch, new VCDSwitchProperty() );
 			exposureAbs = null;
 			if( absoluteExposure )
+			{
 				exposureAbs = VCDPropertyItems.Add( Exposure, Value, Absolute, new VCDAbsoluteValueProperty { RangeMin = 0.0001, RangeMax = 0.1, Value = 0.0005 } );
+				shownValues.Add( new KeyValuePair<string, VCDPropertyInterface>( "Exposure (s)", exposureAbs ) );
+			}
 			gain = AddRange( "Gain", Gain, Value, new VCDRangeProperty( 0, 63, 1, 16 ) );
 			VCDPropertyItems.Add( Gain, Auto, Switch, new VCDSwitchProperty() );
 			AddRange( "Hue", Hue, Value, new VCDRangeProperty( -180, 180, 1, 0 ) );
@@ -191,7 +205,7 @@ namespace TIS.Imaging
 
 		private VCDRangeProperty AddRange( string name, string item, string element, VCDRangeProperty range )
 		{
-			ranges.Add( new KeyValuePair<string, VCDRangeProperty>( name, range ) );
+			shownValues.Add( new KeyValuePair<string, VCDPropertyInterface>( name, range ) );
 			return VCDPropertyItems.Add( item, element, Range, range );
 		}
 
@@ -266,8 +280,12 @@ namespace TIS.Imaging
 					lut[c][v] = (byte)Math.Min( 255f, v * k[c] );
 			}
 			byte[] pixels = new byte[s.Length];
-			for( int p = 0; p < s.Length; p++ )
-				pixels[p] = lut[p % 3][s[p]];
+			for( int p = 0; p < s.Length; p += 3 )
+			{
+				pixels[p] = lut[0][s[p]];
+				pixels[p + 1] = lut[1][s[p + 1]];
+				pixels[p + 2] = lut[2][s[p + 2]];
+			}
 			Bitmap bmp = new Bitmap( frameSize.Width, frameSize.Height, PixelFormat.Format24bppRgb );
 			BitmapData data = bmp.LockBits( new Rectangle( Point.Empty, frameSize ), ImageLockMode.WriteOnly, bmp.PixelFormat );
 			for( int y = 0; y < frameSize.Height; y++ )
@@ -329,24 +347,40 @@ namespace TIS.Imaging
 			avi = null;
 		}
 
-		/// <summary>The camera's property dialog: one box for each range value.</summary>
+		/// <summary>The camera's property dialog: a box for each value, named as the label beside it.</summary>
 		public void ShowPropertyDialog()
 		{
 			using( Form dialog = new Form() )
 			{
 				dialog.Text = "Properties: " + device;
 				dialog.FormBorderStyle = FormBorderStyle.FixedDialog;
-				dialog.ClientSize = new Size( 300, ranges.Count * 28 + 50 );
-				for( int i = 0; i < ranges.Count; i++ )
+				dialog.ClientSize = new Size( 300, shownValues.Count * 28 + 50 );
+				for( int i = 0; i < shownValues.Count; i++ )
 				{
-					VCDRangeProperty range = ranges[i].Value;
-					dialog.Controls.Add( new Label { Text = ranges[i].Key, Location = new Point( 10, 12 + i * 28 ), AutoSize = true } );
-					NumericUpDown box = new NumericUpDown { Minimum = range.RangeMin, Maximum = range.RangeMax, Increment = range.Delta,
-						Value = range.Value, Location = new Point( 170, 10 + i * 28 ), Width = 110 };
-					box.ValueChanged += delegate { range.Value = (int)box.Value; };
+					VCDRangeProperty range = shownValues[i].Value as VCDRangeProperty;
+					VCDAbsoluteValueProperty abs = shownValues[i].Value as VCDAbsoluteValueProperty;
+					dialog.Controls.Add( new Label { Text = shownValues[i].Key, Location = new Point( 10, 12 + i * 28 ), AutoSize = true } );
+					NumericUpDown box = new NumericUpDown { Name = shownValues[i].Key, Location = new Point( 170, 10 + i * 28 ), Width = 110 };
+					if( range != null )
+					{
+						box.Minimum = range.RangeMin;
+						box.Maximum = range.RangeMax;
+						box.Increment = range.Delta;
+						box.Value = range.Value;
+						box.ValueChanged += delegate { range.Value = (int)box.Value; };
+					}
+					else
+					{
+						box.DecimalPlaces = 4;
+						box.Increment = 0.0001m;
+						box.Minimum = (decimal)abs.RangeMin;
+						box.Maximum = (decimal)abs.RangeMax;
+						box.Value = (decimal)abs.Value;
+						box.ValueChanged += delegate { abs.Value = (double)box.Value; };
+					}
 					dialog.Controls.Add( box );
 				}
-				Button ok = new Button { Text = "OK", DialogResult = DialogResult.OK, Location = new Point( 205, ranges.Count * 28 + 15 ) };
+				Button ok = new Button { Text = "OK", DialogResult = DialogResult.OK, Location = new Point( 205, shownValues.Count * 28 + 15 ) };
 				dialog.Controls.Add( ok );
 				dialog.AcceptButton = ok;
 				dialog.ShowDialog( this );

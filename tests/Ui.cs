@@ -48,28 +48,36 @@ namespace Tests
 			return (TIS.Imaging.ICImagingControl)form.Panel.Controls[0];
 		}
 
+		private static readonly Timer modalTimer = new Timer { Interval = 50 };
+		private static List<string> seen;
+		private static Action<Form> onModal;
+
 		/// <summary>
-		/// Closes each modal window that opens while the returned timer runs (message boxes block
-		/// under Mono), after running act on it; the list gets each one's message or title.
+		/// From now on (until the next call) closes each modal window that opens, after running
+		/// act on it: message boxes and dialogs block under Mono. The list gets each one's message
+		/// or title.
 		/// </summary>
 		public static List<string> CloseModals( Action<Form> act = null )
 		{
-			List<string> seen = new List<string>();
-			Timer timer = new Timer { Interval = 50 };
-			timer.Tick += delegate
+			seen = new List<string>();
+			onModal = act;
+			if( !modalTimer.Enabled )
 			{
-				foreach( Form f in Application.OpenForms )
-					if( f.Modal )
-					{
-						FieldInfo text = f.GetType().GetField( "msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance );
-						seen.Add( text != null ? (string)text.GetValue( f ) : f.Text );
-						if( act != null )
-							act( f );
-						f.Close();
-						break;
-					}
-			};
-			timer.Start();
+				modalTimer.Tick += delegate
+				{
+					foreach( Form f in Application.OpenForms )
+						if( f.Modal )
+						{
+							FieldInfo text = f.GetType().GetField( "msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance );
+							seen.Add( text != null ? (string)text.GetValue( f ) : f.Text );
+							if( onModal != null )
+								onModal( f );
+							f.Close();
+							break;
+						}
+				};
+				modalTimer.Start();
+			}
 			return seen;
 		}
 

@@ -2149,6 +2149,7 @@ namespace VideoControl
 					cameraControl2.LiveStart();
 					// Used for Auto Brightness (needs to be less than max abs brightness)
 					MaxBrightnessSteps = BrightnessAbsToSteps( maxbri );
+					MaxAutoBrightness = maxbri;
 				}
 				else if( cameraControl2.Device == "DFx 31F03" || cameraControl2.Device == "DFK 31F03" )
 				{
