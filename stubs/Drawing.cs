@@ -310,8 +310,8 @@ namespace DrawingItemGraphics
 				item.Primitive.Points = tool == drawingTool.Spots ? new List<PointF> { b } : new List<PointF> { a, b };
 			if( item.Primitive.Points.Count < 2 && tool == drawingTool.Freehand )
 				return;
-			item.Primitive.StartBoundary = new PointF( item.Outline().Min( p => p.X ), item.Outline().Min( p => p.Y ) );
-			item.Primitive.EndBoundary = new PointF( item.Outline().Max( p => p.X ), item.Outline().Max( p => p.Y ) );
+			item.Primitive.StartBoundary = new PointF( item.Primitive.Points.Min( p => p.X ), item.Primitive.Points.Min( p => p.Y ) );
+			item.Primitive.EndBoundary = new PointF( item.Primitive.Points.Max( p => p.X ), item.Primitive.Points.Max( p => p.Y ) );
 			int group = api.captureGroup.ActiveGroup;
 			if( tool == drawingTool.CaptureLine || tool == drawingTool.Spots )
 			{

@@ -81,6 +81,62 @@ namespace Tests
 			return seen;
 		}
 
+		/// <summary>Mouse input to the camera control, through its own input methods: kind is Down, Move or Up.</summary>
+		public static void Mouse( MainForm form, string kind, int x, int y, MouseButtons button = MouseButtons.Left )
+		{
+			typeof( Control ).GetMethod( "OnMouse" + kind, BindingFlags.NonPublic | BindingFlags.Instance )
+				.Invoke( Camera( form ), new object[] { new MouseEventArgs( button, 1, x, y, 0 ) } );
+			Pump( 5 );
+		}
+
+		public static void Drag( MainForm form, int x1, int y1, int x2, int y2 )
+		{
+			Mouse( form, "Down", x1, y1 );
+			Mouse( form, "Move", ( x1 + x2 ) / 2, ( y1 + y2 ) / 2 );
+			Mouse( form, "Move", x2, y2 );
+			Mouse( form, "Up", x2, y2 );
+		}
+
+		/// <summary>A key press as the panel's window receives it (WM_KEYDOWN through ProcessCmdKey).</summary>
+		public static void Key( MainForm form, Keys keyData )
+		{
+			Message m = Message.Create( form.Panel.Handle, 0x100, (IntPtr)( keyData & Keys.KeyCode ), IntPtr.Zero );
+			typeof( Control ).GetMethod( "ProcessCmdKey", BindingFlags.NonPublic | BindingFlags.Instance )
+				.Invoke( form.Panel, new object[] { m, keyData } );
+		}
+
+		/// <summary>
+		/// Right-clicks at the point; the context menu that opens is read into the returned name
+		/// and checked/enabled states, then the entry (a path of texts) is clicked, or it is closed.
+		/// </summary>
+		public static string RightClick( MainForm form, int x, int y, params string[] entry )
+		{
+			string opened = null;
+			// Runs in the menu's own message loop, which ignores timers.
+			form.BeginInvoke( (Action)delegate
+			{
+				foreach( FieldInfo f in typeof( VideoControl.UserControlICImaging ).GetFields( BindingFlags.NonPublic | BindingFlags.Instance ) )
+				{
+					ContextMenu menu = f.GetValue( form.Panel ) as ContextMenu;
+					object tracker = menu == null ? null : typeof( Menu ).GetField( "tracker", BindingFlags.NonPublic | BindingFlags.Instance ).GetValue( menu );
+					if( tracker == null || !(bool)tracker.GetType().GetField( "active", BindingFlags.NonPublic | BindingFlags.Instance ).GetValue( tracker ) )
+						continue;
+					opened = f.Name;
+					Menu items = menu;
+					foreach( string text in entry )
+						foreach( MenuItem item in items.MenuItems )
+							if( item.Text == text )
+								items = item;
+					tracker.GetType().GetMethod( "Deactivate", BindingFlags.NonPublic | BindingFlags.Instance, null, Type.EmptyTypes, null ).Invoke( tracker, null );
+					if( entry.Length > 0 )
+						( (MenuItem)items ).PerformClick();
+					form.BeginInvoke( (Action)delegate { } );	// wakes the menu's loop to see it is done
+				}
+			} );
+			Mouse( form, "Down", x, y, MouseButtons.Right );
+			return opened;
+		}
+
 		/// <summary>The number of overlay pixels of a colour within a box around a point.</summary>
 		public static int Count( MainForm form, Color c, int x, int y, int half )
 		{

@@ -200,6 +200,10 @@ namespace VideoControl
 		public UserControlICImaging()
 		{
 			msgFilter = new TestMessageFilter();
+			_markerUV.color = Color.Blue;
+			_markerUV.pixelRadius = 10;
+			_markerIR.color = Color.Red;
+			_markerIR.pixelHeight = 20;
 
 			// This call is required by the Windows.Forms Designer.
 			InitializeComponent();
