@@ -14,7 +14,7 @@ using ICImagingControl;
 
 namespace TIS.Imaging
 {
-	public enum ICImagingControlColorformats { ICRGB565, ICRGB555, ICRGB24 }
+	public enum ICImagingControlColorformats { ICRGB565, ICRGB555 }
 
 	public class ImageBuffer
 	{
