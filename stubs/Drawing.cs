@@ -221,16 +221,12 @@ namespace DrawingItemGraphics
 			stroke.Add( start );
 			if( tool == drawingTool.Eraser )
 			{
-				PointF p = ToMicron( start, zoom, w, h );
-				for( int i = 0; i < 4; i++ )
+				int group;
+				DrawingItem d = ItemAt( ToMicron( start, zoom, w, h ), out group );
+				if( d != null )
 				{
-					DrawingItem d = api.captureGroup.FindDrawingItemNearPoint( i, p );
-					if( d != null )
-					{
-						api.captureGroup.Groups[i].Remove( d );
-						api.captureGroup.CalcCaptureArea( i );
-						break;
-					}
+					api.captureGroup.Groups[group].Remove( d );
+					api.captureGroup.CalcCaptureArea( group );
 				}
 				DrawItems( g, null, zoom, w, h );
 			}
@@ -304,12 +300,8 @@ namespace DrawingItemGraphics
 				b = new PointF( a.X + r, a.Y + r );
 				a = new PointF( 2 * a.X - b.X, 2 * a.Y - b.Y );
 			}
-			else if( tool == drawingTool.Spots )
-				a = b;
 			if( tool != drawingTool.Freehand )
 				item.Primitive.Points = tool == drawingTool.Spots ? new List<PointF> { b } : new List<PointF> { a, b };
-			if( item.Primitive.Points.Count < 2 && tool == drawingTool.Freehand )
-				return;
 			item.Primitive.StartBoundary = new PointF( item.Primitive.Points.Min( p => p.X ), item.Primitive.Points.Min( p => p.Y ) );
 			item.Primitive.EndBoundary = new PointF( item.Primitive.Points.Max( p => p.X ), item.Primitive.Points.Max( p => p.Y ) );
 			int group = api.captureGroup.ActiveGroup;
@@ -325,6 +317,18 @@ namespace DrawingItemGraphics
 			DrawItems( g, null, zoom, w, h );
 		}
 
+		/// <summary>The item near the point in the first group, 0 to 3, that has one; null for none.</summary>
+		private DrawingItem ItemAt( PointF p, out int group )
+		{
+			for( group = 0; group < 4; group++ )
+			{
+				DrawingItem d = api.captureGroup.FindDrawingItemNearPoint( group, p );
+				if( d != null )
+					return d;
+			}
+			return null;
+		}
+
 		public void SetLastPoint( Point p )
 		{
 			last = p;
@@ -334,13 +338,10 @@ namespace DrawingItemGraphics
 		public void MoveObjectToCaptureGroup( Graphics g, int group, float zoom, int w, int h )
 		{
 			List<DrawingItem> moving = api.captureGroup.Groups.SelectMany( x => x ).Where( d => d.Selected ).ToList();
-			PointF p = ToMicron( last, zoom, w, h );
-			for( int i = 0; i < 4 && moving.Count == 0; i++ )
-			{
-				DrawingItem d = api.captureGroup.FindDrawingItemNearPoint( i, p );
-				if( d != null )
-					moving.Add( d );
-			}
+			int from;
+			DrawingItem under = ItemAt( ToMicron( last, zoom, w, h ), out from );
+			if( moving.Count == 0 && under != null )
+				moving.Add( under );
 			foreach( List<DrawingItem> gr in api.captureGroup.Groups )
 				gr.RemoveAll( moving.Contains );
 			api.captureGroup.Groups[group].AddRange( moving );
