@@ -271,13 +271,13 @@ namespace Tests
 		{
 			Ui.Camera( form ).Focus();
 			Ui.Pump();
-			typeof( Control ).GetMethod( "OnKeyDown", BindingFlags.NonPublic | BindingFlags.Instance )
-				.Invoke( Ui.Camera( form ), new object[] { new KeyEventArgs( Keys.Right ) } );
-			Assert.Equal( 50f, form.Api.hardware.StageX );
+			Ui.Arrow( form, Keys.Right );
+			Assert.Equal( new PointF( 50, 0 ), new PointF( form.Api.hardware.StageX, form.Api.hardware.StageY ) );
+			Ui.Arrow( form, Keys.Up );
+			Assert.Equal( new PointF( 50, -50 ), new PointF( form.Api.hardware.StageX, form.Api.hardware.StageY ) );
 			Ui.Key( form, Keys.Control | Keys.ControlKey );
-			typeof( Control ).GetMethod( "OnKeyDown", BindingFlags.NonPublic | BindingFlags.Instance )
-				.Invoke( Ui.Camera( form ), new object[] { new KeyEventArgs( Keys.Down ) } );
-			Assert.Equal( -384f, form.Api.hardware.StageY );
+			Ui.Arrow( form, Keys.Control | Keys.Down );
+			Assert.Equal( new PointF( 50, 334 ), new PointF( form.Api.hardware.StageX, form.Api.hardware.StageY ) );
 			Draw( drawingTool.Circle, 600, 400, 640, 400 );
 			Draw( drawingTool.Circle, 200, 200, 240, 200 );
 			Ui.Key( form, Keys.Control | Keys.A );

@@ -105,6 +105,16 @@ namespace Tests
 				.Invoke( form.Panel, new object[] { m, keyData } );
 		}
 
+		/// <summary>An arrow press as it arrives: WM_KEYDOWN through the registered message filter, then the camera control's key-up.</summary>
+		public static void Arrow( MainForm form, Keys keyData )
+		{
+			Message m = Message.Create( form.Panel.Handle, 0x100, (IntPtr)( keyData & Keys.KeyCode ), IntPtr.Zero );
+			( (IMessageFilter)typeof( VideoControl.UserControlICImaging ).GetField( "msgFilter", BindingFlags.NonPublic | BindingFlags.Instance )
+				.GetValue( form.Panel ) ).PreFilterMessage( ref m );
+			typeof( Control ).GetMethod( "OnKeyUp", BindingFlags.NonPublic | BindingFlags.Instance )
+				.Invoke( Camera( form ), new object[] { new KeyEventArgs( keyData ) } );
+		}
+
 		/// <summary>
 		/// Right-clicks at the point; the context menu that opens is read into the returned name
 		/// and checked/enabled states, then the entry (a path of texts) is clicked, or it is closed.

@@ -50,8 +50,6 @@ namespace VideoControl
 					}
 					else if( m.WParam == (IntPtr)38 )
 					{
-						// Up moves y by -1 here, while the key-event path in HandleShortcutKeys
-						// maps Up to +1.
 						thisControl.HandleShortcutKeys( null, 0, -1 );
 					}
 					else if( m.WParam == (IntPtr)40 )
@@ -581,11 +579,11 @@ namespace VideoControl
 			{
 				if( e.KeyCode == Keys.Up )
 				{
-					ymoveby = 1;
+					ymoveby = -1;
 				}
 				else if( e.KeyCode == Keys.Down )
 				{
-					ymoveby = -1;
+					ymoveby = 1;
 				}
 				else if( e.KeyCode == Keys.Right )
 				{
@@ -3143,8 +3141,7 @@ namespace VideoControl
 			}
 		}
 		/// <summary>
-		/// Key-down and key-up both call the move handler, so one press can move twice when both
-		/// events arrive with a zero delta; the arrow path then depends on e.KeyCode.
+		/// Key-down calls the move handler; key-up does not, so a press is not handled again on release.
 		/// </summary>
 		private void UserControlICImaging_KeyDown(object sender, KeyEventArgs e)
 		{
@@ -3153,7 +3150,6 @@ namespace VideoControl
 
 		private void UserControlICImaging_KeyUp(object sender, KeyEventArgs e)
 		{
-			HandleShortcutKeys( e, 0, 0 );
 		}
 
 		private void cameraControl2_KeyDown(object sender, KeyEventArgs e)
@@ -3163,7 +3159,6 @@ namespace VideoControl
 
 		private void cameraControl2_KeyUp(object sender, KeyEventArgs e)
 		{
-			HandleShortcutKeys( e, 0, 0 );
 		}
 		/// <summary>
 		/// Overlay marker for the UV laser location, drawn as a circle with a pixel radius.
