@@ -102,7 +102,8 @@ namespace Tests
 				MeasureItemEventArgs measure = new MeasureItemEventArgs( Graphics.FromImage( bmp ), 1 );
 				typeof( MenuItem ).GetMethod( "OnMeasureItem", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance )
 					.Invoke( stop, new object[] { measure } );
-				Assert.Equal( "Stop video".Length + 50, measure.ItemWidth );
+				using( Font font = new Font( "Arial", 10, FontStyle.Italic ) )
+					Assert.True( measure.ItemWidth >= measure.Graphics.MeasureString( "Stop video", font ).Width );
 				Assert.Equal( 18, measure.ItemHeight );
 				stop.PerformClick();
 				Assert.False( Ui.Camera( form ).LiveVideoRunning );

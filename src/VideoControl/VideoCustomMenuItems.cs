@@ -83,6 +83,7 @@ namespace VideoControl
 				Rectangle(p.X, p.Y, 100, 18), base.MenuID, DrawItemState.Focus, _TextColor, _BackColor);
 			DrawMenuBackground("", e, _BackColor);
 			DrawCustomMenuItem (this, e);
+			e.Font.Dispose();
 		}
 
 
@@ -97,6 +98,8 @@ namespace VideoControl
 			// sits inside it.
 			e.Graphics.DrawEllipse(p,e.Bounds.X,e.Bounds.Y,(int)size.Width,(int)size.Height);			
 			e.Graphics.DrawString(item.Text, font, b,e.Bounds.X,e.Bounds.Y);
+			p.Dispose();
+			font.Dispose();
 		}
 
 		private void DrawMenuBackground(string menu_text, DrawItemEventArgs e, Color c)
@@ -111,6 +114,7 @@ namespace VideoControl
 			{
 				SolidBrush b = new SolidBrush(c);
 				e.Graphics.FillRectangle(b, e.Bounds.X,e.Bounds.Y,e.Bounds.Width,e.Bounds.Height);
+				b.Dispose();
 			}
 		}
 
@@ -135,9 +139,10 @@ namespace VideoControl
 		
 		private void VideoCustomMenuItems_MeasureItem(object sender, System.Windows.Forms.MeasureItemEventArgs e)
 		{
-			// Width counts characters, not pixels: "Start" gives 55. Height 18 matches the box
-			// DrawMenuItem uses.
-			e.ItemWidth = this.Text.Length + 50;
+			// Width is the text's width in pixels, in the font the item is drawn with, plus 50.
+			// Height 18 matches the box DrawMenuItem uses.
+			using( Font font = new Font("Arial", 10, FontStyle.Regular | FontStyle.Italic, GraphicsUnit.Point) )
+				e.ItemWidth = (int)e.Graphics.MeasureString(this.Text, font).Width + 50;
 			e.ItemHeight = 18;
 		}
 
