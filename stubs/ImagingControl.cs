@@ -105,6 +105,8 @@ namespace TIS.Imaging
 		public int LiveDisplayWidth = 1024, LiveDisplayHeight = 768, LiveDisplayLeft, LiveDisplayTop, MemorySnapTimeout;
 		public float LiveDisplayZoomFactor = 1f;
 		public ICImagingControlColorformats MemoryCurrentGrabberColorformat;
+		/// <summary>Snaps that still get a frame before the camera stops sending them, as when its cable is pulled; -1: no end.</summary>
+		public int FramesLeft = -1;
 		public VCDPropertyItems VCDPropertyItems = new VCDPropertyItems();
 		public readonly ImageBuffer ImageActiveBuffer = new ImageBuffer();
 		public readonly AviCompressor[] AviCompressors = { new AviCompressor( "Uncompressed (DIB)" ) };
@@ -321,6 +323,10 @@ namespace TIS.Imaging
 		{
 			if( !LiveVideoRunning )
 				throw new InvalidOperationException( "Live video is not running." );
+			if( FramesLeft == 0 )
+				throw new TimeoutException( "No frame within the snap timeout." );
+			if( FramesLeft > 0 )
+				FramesLeft--;
 			Bitmap frame = NewFrame();
 			using( Graphics g = Graphics.FromImage( frame ) )
 				OverlayBitmap.DrawOver( g, new Rectangle( Point.Empty, frame.Size ) );

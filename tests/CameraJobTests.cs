@@ -184,6 +184,9 @@ namespace Tests
 			Assert.True( form.Panel.SaveImageToFile( cap, 320, 240 ) );
 			Assert.True( form.Panel.SaveImageToFile( full, 0, 0 ) );
 			Assert.False( form.Panel.SaveImageToFile( "", 160, 120 ) );
+			Assert.False( form.Panel.SaveImageToFile( Path.Combine( dir, "missing", "t.bmp" ), 160, 120 ) );
+			Ui.Camera( form ).FramesLeft = 1;
+			Assert.False( form.Panel.SaveImageToFile( Path.Combine( dir, "lost.bmp" ), 0, 0 ) );
 			Assert.Equal( new Size( 160, 120 ), new Bitmap( thumb ).Size );
 			Assert.Equal( new Size( 1024, 768 ), new Bitmap( full ).Size );
 			Assert.Equal( new[] { "Overview " + thumb + " 160x120", "IndividualCapLocation " + cap + " 320x240",

@@ -854,7 +854,7 @@ namespace VideoControl
 		{
 			imageFilename = filename;
 			if( imageFilename != null )
-				new Bitmap( filename );
+				new Bitmap( filename ).Dispose();
 		}
 		/// <summary>
 		/// Standard cursors go through the Cursor property; custom cursors loaded from .cur files
@@ -1598,6 +1598,7 @@ namespace VideoControl
 					cameraControl2.LiveStop();
 					cameraControl2.LiveStart();
 					cameraControl2.LiveDisplay = true;
+					return false;
 				}
 				ImagePropValues imvalues = api.GetImagePropValues();// Uses current width not from file
 				api.image.SaveImageToFile( filename, fullim, imvalues);
@@ -1619,6 +1620,7 @@ namespace VideoControl
 					cameraControl2.LiveStop();
 					cameraControl2.LiveStart();
 					cameraControl2.LiveDisplay = true;
+					return false;
 				}
 
 				Image full;
@@ -1627,6 +1629,8 @@ namespace VideoControl
 				thumb = full.GetThumbnailImage( width, height, null, new IntPtr(0) );
 				thumb.Save( filename, System.Drawing.Imaging.ImageFormat.Bmp );
 				full.Dispose();
+				thumb.Dispose();
+				File.Delete( tempfile );
 			}
 
 			string info;
@@ -1753,6 +1757,7 @@ namespace VideoControl
 			{
 				fullim = SaveImage( cameraControl2.Width, cameraControl2.Height );
 				focus.FindAFBrightness( fullim, out focusValue, out brightnessValue );
+				fullim.Dispose();
 			}
 			catch( Exception e )
 			{
