@@ -2,11 +2,12 @@
  * that Mono finds it for DllImport("user32.dll"). A cursor handle is a number for each cursor file
  * that could be read; the real cursor shape and pointer position belong to the window system. */
 #include <stdio.h>
+#include <stdint.h>
 
-static long long current_cursor;
+static intptr_t current_cursor;
 static int cursors_loaded;
 
-int LoadCursorFromFile(const char *filename)
+intptr_t LoadCursorFromFile(const char *filename)
 {
 	FILE *f = fopen(filename, "rb");
 	unsigned char header[4];
@@ -19,9 +20,9 @@ int LoadCursorFromFile(const char *filename)
 	return ok ? ++cursors_loaded : 0;
 }
 
-long long SetCursor(long long cursor)
+intptr_t SetCursor(intptr_t cursor)
 {
-	long long previous = current_cursor;
+	intptr_t previous = current_cursor;
 	current_cursor = cursor;
 	return previous;
 }

@@ -97,13 +97,13 @@ namespace VideoControl
 		private int lastClampedXPos = 0;
 		private int lastClampedYPos = 0;
 	
-		private long rulerCursor;
-		private long spotCursor;
-		private long capturelineCursor;
-		private long circleCursor;
-		private long freehandCursor;
-		private long circleLcmCursor;
-		private long freehandLcmCursor;
+		private IntPtr rulerCursor;
+		private IntPtr spotCursor;
+		private IntPtr capturelineCursor;
+		private IntPtr circleCursor;
+		private IntPtr freehandCursor;
+		private IntPtr circleLcmCursor;
+		private IntPtr freehandLcmCursor;
 
 		private float offsetx;
 		private float offsety;
@@ -176,9 +176,9 @@ namespace VideoControl
 		[DllImport("user32.dll")]
 		public static extern int SendMessage(IntPtr hWnd, int wMsg, int wParam, int lParam);
 		[DllImport("user32.dll")]
-		public static extern long SetCursor(long hCursor);
+		public static extern IntPtr SetCursor(IntPtr hCursor);
 		[DllImport("user32.dll")]
-		public static extern int LoadCursorFromFile(string filename);
+		public static extern IntPtr LoadCursorFromFile(string filename);
 		[DllImport("user32.dll")]
 		public static extern int GET_X_LPARAM(long lparam);
 		[DllImport("user32.dll")]
