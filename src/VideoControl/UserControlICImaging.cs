@@ -214,6 +214,7 @@ namespace VideoControl
 				{
 					components.Dispose();
 				}
+				Application.RemoveMessageFilter( msgFilter );
 			}
 			base.Dispose( disposing );
 		}
@@ -2426,9 +2427,13 @@ namespace VideoControl
 					return;
 				}
 				// SetTrackball(false) reports the previous trackball state in savTrackballOn. A
-				// false return leaves here, and the graphics handle taken above stays held.
+				// false return leaves here, after releasing the graphics.
 				if( !api.hardware.SetTrackball( false, out savTrackballOn) )
+				{
+					ob.ReleaseGraphics( g );
+					g.Dispose();
 					return;
+				}
 
 				if( savTrackballOn )
 				{
