@@ -403,9 +403,10 @@ namespace DrawingItemGraphics
 			float y = g.VisibleClipBounds.Height - 20;
 			using( Pen pen = new Pen( c, 3 ) )
 			using( Font font = new Font( FontFamily.GenericSansSerif, 9 ) )
+			using( Brush brush = new SolidBrush( c ) )
 			{
 				g.DrawLine( pen, 20, y, 20 + length, y );
-				g.DrawString( "100 µm", font, new SolidBrush( c ), 20, y - 18 );
+				g.DrawString( "100 µm", font, brush, 20, y - 18 );
 			}
 		}
 	}
