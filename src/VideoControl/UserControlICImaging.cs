@@ -1044,21 +1044,21 @@ namespace VideoControl
 			VCDHelpers.VCDSimpleProperty VCDSimpleContainer = VCDHelpers.VCDSimpleModule.GetSimplePropertyContainer( cameraControl2.VCDPropertyItems );
 			if( !absoluteValues )
 			{
-				min = (float)VCDSimpleContainer.RangeMin( "{90D5702E-E43B-4366-AAEB-7A7A10B448B4}" );
-				max = (float)VCDSimpleContainer.RangeMax( "{90D5702E-E43B-4366-AAEB-7A7A10B448B4}" );
-				currentvalue = (float)VCDSimpleContainer.RangeValue["{90D5702E-E43B-4366-AAEB-7A7A10B448B4}"];
+				min = (float)VCDSimpleContainer.RangeMin( VCDHelpers.VCDIDs.VCDID_Exposure );
+				max = (float)VCDSimpleContainer.RangeMax( VCDHelpers.VCDIDs.VCDID_Exposure );
+				currentvalue = (float)VCDSimpleContainer.RangeValue[VCDHelpers.VCDIDs.VCDID_Exposure];
 				delta = 5;
 			}
 			else
 			{
 				linearIncrements = false;
-				ICImagingControl.VCDPropertyItem VCDItem = cameraControl2.VCDPropertyItems.FindItem( "{90D5702E-E43B-4366-AAEB-7A7A10B448B4}" );
+				ICImagingControl.VCDPropertyItem VCDItem = cameraControl2.VCDPropertyItems.FindItem( VCDHelpers.VCDIDs.VCDID_Exposure );
 				if( VCDItem != null )
 				{
-					ICImagingControl.VCDPropertyElement VCDElement = VCDItem.Elements.FindElement( "{B57D3000-0AC6-4819-A609-272A33140ACA}" );
+					ICImagingControl.VCDPropertyElement VCDElement = VCDItem.Elements.FindElement( VCDHelpers.VCDIDs.VCDElement_Value );
 					if( VCDElement != null )
 					{
-						ICImagingControl.VCDPropertyInterface VCDItfAbsValue = VCDElement.FindInterface( "{99B44940-BFE1-4083-ADA1-BE703F4B8E08}" );
+						ICImagingControl.VCDPropertyInterface VCDItfAbsValue = VCDElement.FindInterface( VCDHelpers.VCDIDs.VCDInterface_AbsoluteValue );
 						if( VCDItfAbsValue != null )
 						{
 							ICImagingControl.VCDAbsoluteValueProperty VCDAbsolute = ( ICImagingControl.VCDAbsoluteValueProperty )VCDItfAbsValue;
@@ -1089,9 +1089,9 @@ namespace VideoControl
 			{
 				VCDHelpers.VCDSimpleProperty VCDSimpleContainer = VCDHelpers.VCDSimpleModule.GetSimplePropertyContainer( cameraControl2.VCDPropertyItems );
 				ICImagingControl.VCDSwitchProperty VCDSwitch =
-					VCDHelpers.VCDSimpleModule.fetchCheckedAutoItf( "{90D5702E-E43B-4366-AAEB-7A7A10B448B4}", cameraControl2.VCDPropertyItems );
+					VCDHelpers.VCDSimpleModule.fetchCheckedAutoItf( VCDHelpers.VCDIDs.VCDID_Exposure, cameraControl2.VCDPropertyItems );
 				VCDSwitch.Switch = false;
-				VCDSimpleContainer.RangeValue["{90D5702E-E43B-4366-AAEB-7A7A10B448B4}"] = (int)valuef;
+				VCDSimpleContainer.RangeValue[VCDHelpers.VCDIDs.VCDID_Exposure] = (int)valuef;
 			}
 			else
 			{
@@ -1099,16 +1099,16 @@ namespace VideoControl
 				{
 					// Must disable Auto in order to set manually
 					ICImagingControl.VCDSwitchProperty VCDSwitch =
-						VCDHelpers.VCDSimpleModule.fetchCheckedAutoItf( "{90D5702E-E43B-4366-AAEB-7A7A10B448B4}", cameraControl2.VCDPropertyItems );
+						VCDHelpers.VCDSimpleModule.fetchCheckedAutoItf( VCDHelpers.VCDIDs.VCDID_Exposure, cameraControl2.VCDPropertyItems );
 					VCDSwitch.Switch = false;
 
-					ICImagingControl.VCDPropertyItem VCDItem = cameraControl2.VCDPropertyItems.FindItem( "{90D5702E-E43B-4366-AAEB-7A7A10B448B4}" );
+					ICImagingControl.VCDPropertyItem VCDItem = cameraControl2.VCDPropertyItems.FindItem( VCDHelpers.VCDIDs.VCDID_Exposure );
 					if( VCDItem != null )
 					{
-						ICImagingControl.VCDPropertyElement VCDElement = VCDItem.Elements.FindElement( "{B57D3000-0AC6-4819-A609-272A33140ACA}" );
+						ICImagingControl.VCDPropertyElement VCDElement = VCDItem.Elements.FindElement( VCDHelpers.VCDIDs.VCDElement_Value );
 						if( VCDElement != null )
 						{
-							ICImagingControl.VCDPropertyInterface VCDItfAbsValue = VCDElement.FindInterface( "{99B44940-BFE1-4083-ADA1-BE703F4B8E08}" );
+							ICImagingControl.VCDPropertyInterface VCDItfAbsValue = VCDElement.FindInterface( VCDHelpers.VCDIDs.VCDInterface_AbsoluteValue );
 							if( VCDItfAbsValue != null )
 							{
 								AbsoluteValue = ( ICImagingControl.VCDAbsoluteValueProperty )VCDItfAbsValue;
@@ -1147,10 +1147,10 @@ namespace VideoControl
 			}
 	
 			VCDHelpers.VCDSimpleProperty VCDSimpleContainer = VCDHelpers.VCDSimpleModule.GetSimplePropertyContainer ( cameraControl2.VCDPropertyItems );
-			min = VCDSimpleContainer.RangeMin( "{284C0E0F-010B-45BF-8291-09D90A459B28}" );
-			max = VCDSimpleContainer.RangeMax( "{284C0E0F-010B-45BF-8291-09D90A459B28}" );
-			currentvalue = VCDSimpleContainer.RangeValue["{284C0E0F-010B-45BF-8291-09D90A459B28}"];
-			delta = VCDSimpleContainer.Delta( "{284C0E0F-010B-45BF-8291-09D90A459B28}" );
+			min = VCDSimpleContainer.RangeMin( VCDHelpers.VCDIDs.VCDID_Gain );
+			max = VCDSimpleContainer.RangeMax( VCDHelpers.VCDIDs.VCDID_Gain );
+			currentvalue = VCDSimpleContainer.RangeValue[VCDHelpers.VCDIDs.VCDID_Gain];
+			delta = VCDSimpleContainer.Delta( VCDHelpers.VCDIDs.VCDID_Gain );
 			return true;
 		}
 		public override bool SetGain( int valueg )
@@ -1162,47 +1162,47 @@ namespace VideoControl
 			}
 			VCDHelpers.VCDSimpleProperty VCDSimpleContainer = VCDHelpers.VCDSimpleModule.GetSimplePropertyContainer ( cameraControl2.VCDPropertyItems );
 			// Out-of-range gain is logged and not applied, but the method still returns true.
-			if( valueg < VCDSimpleContainer.RangeMin( "{284C0E0F-010B-45BF-8291-09D90A459B28}" ) || valueg > VCDSimpleContainer.RangeMax( "{284C0E0F-010B-45BF-8291-09D90A459B28}" ) )
+			if( valueg < VCDSimpleContainer.RangeMin( VCDHelpers.VCDIDs.VCDID_Gain ) || valueg > VCDSimpleContainer.RangeMax( VCDHelpers.VCDIDs.VCDID_Gain ) )
 			{
 				api.files.errorLogger.WriteToLog( string.Format( "VideoControl: Invalid set gain value [{0}].", valueg) );
 			}
 			else
 			{
-				VCDSimpleContainer.RangeValue["{284C0E0F-010B-45BF-8291-09D90A459B28}"] = valueg;
+				VCDSimpleContainer.RangeValue[VCDHelpers.VCDIDs.VCDID_Gain] = valueg;
 			}
 			return true;
 		}
 		private bool GetSaturationRange( out int min, out int max, out int valueSat, out int delta )
 		{
-			return GetRangeProperty( "{284C0E09-010B-45BF-8291-09D90A459B28}", out min, out max, out valueSat, out delta );
+			return GetRangeProperty( VCDHelpers.VCDIDs.VCDID_Saturation, out min, out max, out valueSat, out delta );
 		}
 		private bool SetSaturation( int valueSat )
 		{
-			return SetRangeValue( "{284C0E09-010B-45BF-8291-09D90A459B28}", valueSat );
+			return SetRangeValue( VCDHelpers.VCDIDs.VCDID_Saturation, valueSat );
 		}
 		private bool GetHueRange( out int min, out int max, out int valueHue, out int delta )
 		{
-			return GetRangeProperty( "{284C0E08-010B-45BF-8291-09D90A459B28}", out min, out max, out valueHue, out delta );
+			return GetRangeProperty( VCDHelpers.VCDIDs.VCDID_Hue, out min, out max, out valueHue, out delta );
 		}
 		private bool SetHue( int valueHue )
 		{
-			return SetRangeValue( "{284C0E08-010B-45BF-8291-09D90A459B28}", valueHue );
+			return SetRangeValue( VCDHelpers.VCDIDs.VCDID_Hue, valueHue );
 		}
 		private bool GetWhiteBalBlueRange( out int min, out int max, out int valueWBB, out int delta )
 		{
-			return GetRangeProperty( "{6519038A-1AD8-4E91-9021-66D64090CC85}", out min, out max, out valueWBB, out delta );
+			return GetRangeProperty( VCDHelpers.VCDIDs.VCDElement_WhiteBalanceBlue, out min, out max, out valueWBB, out delta );
 		}
 		private bool SetWhiteBalBlue( int valueWBB )
 		{
-			return SetRangeValue( "{6519038A-1AD8-4E91-9021-66D64090CC85}", valueWBB );
+			return SetRangeValue( VCDHelpers.VCDIDs.VCDElement_WhiteBalanceBlue, valueWBB );
 		}
 		private bool GetWhiteBalRedRange( out int min, out int max, out int valueWBR, out int delta )
 		{
-			return GetRangeProperty( "{6519038B-1AD8-4E91-9021-66D64090CC85}", out min, out max, out valueWBR, out delta );
+			return GetRangeProperty( VCDHelpers.VCDIDs.VCDElement_WhiteBalanceRed, out min, out max, out valueWBR, out delta );
 		}
 		private bool SetWhiteBalRed( int valueWBR )
 		{
-			return SetRangeValue( "{6519038B-1AD8-4E91-9021-66D64090CC85}", valueWBR );
+			return SetRangeValue( VCDHelpers.VCDIDs.VCDElement_WhiteBalanceRed, valueWBR );
 		}
 
 		private bool GetRangeProperty( string propID, out int min, out int max, out int propVal, out int delta )
@@ -1252,7 +1252,7 @@ namespace VideoControl
 				return false;
 			}
 			ICImagingControl.VCDSwitchProperty VCDSwitch =
-				VCDHelpers.VCDSimpleModule.fetchCheckedAutoItf( "{284C0E0D-010B-45BF-8291-09D90A459B28}", cameraControl2.VCDPropertyItems );
+				VCDHelpers.VCDSimpleModule.fetchCheckedAutoItf( VCDHelpers.VCDIDs.VCDID_WhiteBalance, cameraControl2.VCDPropertyItems );
 			bAuto = VCDSwitch.Switch;
 			return true;
 		}
@@ -1270,7 +1270,7 @@ namespace VideoControl
 			}
 
 			ICImagingControl.VCDSwitchProperty VCDSwitch =
-				VCDHelpers.VCDSimpleModule.fetchCheckedAutoItf( "{284C0E0D-010B-45BF-8291-09D90A459B28}", cameraControl2.VCDPropertyItems );
+				VCDHelpers.VCDSimpleModule.fetchCheckedAutoItf( VCDHelpers.VCDIDs.VCDID_WhiteBalance, cameraControl2.VCDPropertyItems );
 			if( vcdsel == CommonTypesParms.camVCDchoices.Auto )
 			{
 				VCDSwitch.Switch = true;
@@ -1286,7 +1286,7 @@ namespace VideoControl
 					return true;
 
 				VCDHelpers.VCDSimpleProperty VCDSimpleContainer = VCDHelpers.VCDSimpleModule.GetSimplePropertyContainer( cameraControl2.VCDPropertyItems );
-				VCDSimpleContainer.OnePush( "{284C0E0D-010B-45BF-8291-09D90A459B28}" );
+				VCDSimpleContainer.OnePush( VCDHelpers.VCDIDs.VCDID_WhiteBalance );
 			}
 			return true;
 		}
