@@ -40,19 +40,19 @@ namespace VideoControl
 				{
 					// Arrow key codes are turned into one-step stage moves. HandleShortcutKeys
 					// returns early unless this control contains the focus.
-					if( m.WParam == (IntPtr)39 )
+					if( m.WParam == (IntPtr)Keys.Right )
 					{
 						thisControl.HandleShortcutKeys( null, 1, 0 );
 					}
-					else if( m.WParam == (IntPtr)37 )
+					else if( m.WParam == (IntPtr)Keys.Left )
 					{
 						thisControl.HandleShortcutKeys( null, -1, 0 );
 					}
-					else if( m.WParam == (IntPtr)38 )
+					else if( m.WParam == (IntPtr)Keys.Up )
 					{
 						thisControl.HandleShortcutKeys( null, 0, -1 );
 					}
-					else if( m.WParam == (IntPtr)40 )
+					else if( m.WParam == (IntPtr)Keys.Down )
 					{
 						thisControl.HandleShortcutKeys( null, 0, 1 );
 					}
@@ -60,7 +60,7 @@ namespace VideoControl
 				else if( (m.Msg == 257) || ( m.Msg == 261) )
 				{
 					// The Control key being released clears the shared flag set in ProcessCmdKey.
-					if( m.WParam == (IntPtr)17 )
+					if( m.WParam == (IntPtr)Keys.ControlKey )
 					{
 						UserControlICImaging.ctrlKeyDown = false;
 						return false;
@@ -1627,7 +1627,7 @@ namespace VideoControl
 				Image full;
 				Image thumb;
 				full = new Bitmap( tempfile );
-				thumb = full.GetThumbnailImage( width, height, null, new IntPtr(0) );
+				thumb = full.GetThumbnailImage( width, height, null, IntPtr.Zero );
 				thumb.Save( filename, System.Drawing.Imaging.ImageFormat.Bmp );
 				full.Dispose();
 				thumb.Dispose();
@@ -1739,7 +1739,7 @@ namespace VideoControl
 			}
 			Image full = (Image)fullim;
 			Image thumb;
-			thumb = full.GetThumbnailImage( width, height, null, new IntPtr(0) );
+			thumb = full.GetThumbnailImage( width, height, null, IntPtr.Zero );
 			fullim.Dispose();
 
 			return (Bitmap)thumb;
@@ -2272,9 +2272,9 @@ namespace VideoControl
 			g = ob.GetGraphics();
 			ob.Enable = true;
 
-			// Right button in the Windows Forms MouseButtons values. Capture groups 0 to 3 are
-			// searched in order, and the first group with a spot or item near the point wins.
-			if( (int)e.Button == 0x00200000 )
+			// Right button: capture groups 0 to 3 are searched in order, and the first group with a
+			// spot or item near the point wins.
+			if( e.Button == MouseButtons.Right )
 			{
 				for( int i=0; i<4; i++ )
 				{
@@ -2298,7 +2298,7 @@ namespace VideoControl
 						{
 							dig.DeselectAndSelectItems( g, i, itmindex2, 
 								(float)cameraControl2.LiveDisplayZoomFactor, cameraControl2.Width, cameraControl2.Height,
-								(int)e.ModifierKeys == 0x20000 );
+								e.ModifierKeys == Keys.Control );
 
 							// Cut sequence items are always LCM-only, so the menu check is forced
 							// on and locked.
@@ -2336,7 +2336,7 @@ namespace VideoControl
 					{
 						dig.DeselectAndSelectItems( g, i, itmindex2, 
 							(float)cameraControl2.LiveDisplayZoomFactor, cameraControl2.Width, cameraControl2.Height,
-							(int)e.ModifierKeys == 0x20000 );
+							e.ModifierKeys == Keys.Control );
 
 						if( itm.Primitive.Type == drawingPrimitiveTypes.cutsequence 
 							|| itm.Primitive.Type == drawingPrimitiveTypes.cutsequenceClosed )
@@ -2395,7 +2395,7 @@ namespace VideoControl
 							{
 								dig.DeselectAndSelectItems( g, i, itmindex2, 
 									(float)cameraControl2.LiveDisplayZoomFactor,cameraControl2.Width, cameraControl2.Height,
-									(int)e.ModifierKeys == 0x20000 );
+									e.ModifierKeys == Keys.Control );
 
 								FindDrawingItemNearLastPoint( CommonTypesParms.contextOperation.MoveIn, false );
 								break;
@@ -2408,12 +2408,12 @@ namespace VideoControl
 
             // Deselect current when clicking off a selected area, when the area
             // is not selected in the dialog box, but not when the ctrl key is down
-			if( itm == null && (int)e.Button == (0x00100000) &&
+			if( itm == null && e.Button == MouseButtons.Left &&
 				_drawTool == CommonTypesParms.drawingTool.Select )
 			{
                 dig.DeselectAndSelectItems( g, -1, -1, 
                                 (float)cameraControl2.LiveDisplayZoomFactor,cameraControl2.Width, cameraControl2.Height,
-								(int)e.ModifierKeys == 0x20000 );
+								e.ModifierKeys == Keys.Control );
 			}
 			
 			if( api != null )
@@ -2637,7 +2637,7 @@ namespace VideoControl
 
 			// Panning moves the stage by the mouse delta in microns, opposite to the drag
 			// direction. lastPoint is updated every move so each delta is incremental.
-			if( _drawTool == CommonTypesParms.drawingTool.Pan && (int)e.Button == 0x00100000 && api != null )
+			if( _drawTool == CommonTypesParms.drawingTool.Pan && e.Button == MouseButtons.Left && api != null )
 			{
 				// Zoom adjust mouse point changes
 				float convertxy = (float)api.hardware.MicronToPixel( 1.0f );
@@ -2659,7 +2659,7 @@ namespace VideoControl
 			g = ob.GetGraphics();
 			ob.Enable = true;
 			dig.ProcessMouseMove( g, e.x, e.y, (int)e.Button, 
-				(int)e.ModifierKeys == 0x20000,
+				e.ModifierKeys == Keys.Control,
 				_drawTool,
 				(float)cameraControl2.LiveDisplayZoomFactor, cameraControl2.Width, cameraControl2.Height );
 

@@ -106,7 +106,7 @@ namespace VideoControl
 		{
 			// DrawMenuItem passes Focus, so it always takes the DrawBackground branch. The solid
 			// fill is used only when no state flag is set.
-			if (0 != (int)(e.State))
+			if (e.State != DrawItemState.None)
 			{
 				e.DrawBackground();
 			}
