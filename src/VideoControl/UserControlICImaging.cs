@@ -623,8 +623,8 @@ namespace VideoControl
 				}
 
 				api.hardware.MoveStage( CommonTypesParms.stageMoveType.MoveStage_Completed,
-					newx + (rangex * (float)xmoveby),
-					newy + (rangey * (float)ymoveby),
+					newx + (rangex * xmoveby),
+					newy + (rangey * ymoveby),
 					null,
 					out message,	// Dummy
 					true,	// No moveup setting available
@@ -769,7 +769,7 @@ namespace VideoControl
 					ob = cameraControl2.OverlayBitmap;
 					g = ob.GetGraphics();
 					dig.DeselectAndSelectItems( g, -1, -1, 
-						(float)cameraControl2.LiveDisplayZoomFactor, cameraControl2.Width, cameraControl2.Height, 
+						cameraControl2.LiveDisplayZoomFactor, cameraControl2.Width, cameraControl2.Height, 
 						false);
 	
 					ob.ReleaseGraphics( g );
@@ -1044,9 +1044,9 @@ namespace VideoControl
 			VCDHelpers.VCDSimpleProperty VCDSimpleContainer = VCDHelpers.VCDSimpleModule.GetSimplePropertyContainer( cameraControl2.VCDPropertyItems );
 			if( !absoluteValues )
 			{
-				min = (float)VCDSimpleContainer.RangeMin( VCDHelpers.VCDIDs.VCDID_Exposure );
-				max = (float)VCDSimpleContainer.RangeMax( VCDHelpers.VCDIDs.VCDID_Exposure );
-				currentvalue = (float)VCDSimpleContainer.RangeValue[VCDHelpers.VCDIDs.VCDID_Exposure];
+				min = VCDSimpleContainer.RangeMin( VCDHelpers.VCDIDs.VCDID_Exposure );
+				max = VCDSimpleContainer.RangeMax( VCDHelpers.VCDIDs.VCDID_Exposure );
+				currentvalue = VCDSimpleContainer.RangeValue[VCDHelpers.VCDIDs.VCDID_Exposure];
 				delta = 5;
 			}
 			else
@@ -1116,7 +1116,7 @@ namespace VideoControl
 								AbsoluteValueMax = ( float )AbsoluteValue.RangeMax;
 								if( valuef <= AbsoluteValueMax && valuef >= AbsoluteValueMin )
 								{
-									AbsoluteValue.Value = ( double )valuef;
+									AbsoluteValue.Value = valuef;
 								}
 							}
 						}
@@ -1124,15 +1124,15 @@ namespace VideoControl
 				}
 				else if( valuef >= AbsoluteValueMax  )
 				{
-					AbsoluteValue.Value = ( double )AbsoluteValueMax;
+					AbsoluteValue.Value = AbsoluteValueMax;
 				}
 				else if( valuef <= AbsoluteValueMin  )
 				{
-					AbsoluteValue.Value = ( double )AbsoluteValueMin;
+					AbsoluteValue.Value = AbsoluteValueMin;
 				}
 				else
 				{
-					AbsoluteValue.Value = ( double )valuef;
+					AbsoluteValue.Value = valuef;
 				}
 			}
 			return true;
@@ -1360,7 +1360,7 @@ namespace VideoControl
 			// Live display is switched off while zoom and position change, then switched on again
 			// below, so the frame is never shown half updated.
 			cameraControl2.LiveDisplay = false;
-			cameraControl2.LiveDisplayZoomFactor = (float)zoomfactor;
+			cameraControl2.LiveDisplayZoomFactor = zoomfactor;
 			// For zoom above 1 the live display is shifted up and left by half the extra size so
 			// the image stays centred. For example zoom 2 on 1024x768 gives offset -0.5, so Top =
 			// -384 and Left = -512.
@@ -1379,8 +1379,8 @@ namespace VideoControl
 			cameraControl2.Update();
 			// The drawing box follows the zoomed size so overlay coordinates match the zoomed
 			// video.
-			dig.boxx = (float)this.Width * (float)zoomfactor;
-			dig.boxy = (float)this.Height * (float)zoomfactor;
+			dig.boxx = this.Width * zoomfactor;
+			dig.boxy = this.Height * zoomfactor;
 			return true;
 		}
 		public override bool ClearOverlay()
@@ -1416,7 +1416,7 @@ namespace VideoControl
 			g = ob.GetGraphics();
 			ob.Enable = true;
 
-			dig.DrawItems( g, o, (float)cameraControl2.LiveDisplayZoomFactor, cameraControl2.Width, cameraControl2.Height );
+			dig.DrawItems( g, o, cameraControl2.LiveDisplayZoomFactor, cameraControl2.Width, cameraControl2.Height );
 			if( CrossHairPixelX >= 0 && CrossHairPixelY >= 0 )
 			{
 				if( CrossHairMicronDiam > 0.0f )
@@ -1471,7 +1471,7 @@ namespace VideoControl
 			g = ob.GetGraphics();
 			ob.Enable = true;
 
-			dig.UpdateSelectedItems( g, drawSpots, (float)cameraControl2.LiveDisplayZoomFactor, cameraControl2.Width, cameraControl2.Height );
+			dig.UpdateSelectedItems( g, drawSpots, cameraControl2.LiveDisplayZoomFactor, cameraControl2.Width, cameraControl2.Height );
 
 			ob.ReleaseGraphics( g );
 			g.Dispose();
@@ -1489,7 +1489,7 @@ namespace VideoControl
 			ob.Enable = true;
 
 			dig.UpdateHighlightedItem( g, captureGroupIndex, itemIndex, 
-				(float)cameraControl2.LiveDisplayZoomFactor, cameraControl2.Width, cameraControl2.Height  );
+				cameraControl2.LiveDisplayZoomFactor, cameraControl2.Width, cameraControl2.Height  );
 
 			ob.ReleaseGraphics( g );
 			g.Dispose();
@@ -1507,7 +1507,7 @@ namespace VideoControl
 			ob.Enable = true;
 
 			dig.UpdateItem( g, cgIndex, itemIndex, drawSpots,
-				(float)cameraControl2.LiveDisplayZoomFactor, cameraControl2.Width, cameraControl2.Height );
+				cameraControl2.LiveDisplayZoomFactor, cameraControl2.Width, cameraControl2.Height );
 
 			ob.ReleaseGraphics( g );
 			g.Dispose();
@@ -1525,7 +1525,7 @@ namespace VideoControl
 			ob.Enable = true;
 
 			dig.UpdateItems( g, cgIndex, drawSpots, 
-				(float)cameraControl2.LiveDisplayZoomFactor, cameraControl2.Width, cameraControl2.Height );
+				cameraControl2.LiveDisplayZoomFactor, cameraControl2.Width, cameraControl2.Height );
 
 			ob.ReleaseGraphics( g );
 			g.Dispose();
@@ -1675,7 +1675,7 @@ namespace VideoControl
 		}
 		public override void GetZoomFactor( out float zoomfactor, out float offsetx, out float offsety, out float videoOffsetx, out float videoOffsety )
 		{
-			zoomfactor = (float)cameraControl2.LiveDisplayZoomFactor;
+			zoomfactor = cameraControl2.LiveDisplayZoomFactor;
 			dig.GetOffsets( cameraControl2.Width, cameraControl2.Height, 
 				out offsetx, out offsety, 
 				out videoOffsetx, out videoOffsety, -1, false);
@@ -1732,14 +1732,12 @@ namespace VideoControl
 			if( bSnapFailed )
 				return null;
 
-			Bitmap fullim = new Bitmap( (Image)cameraControl2.ImageActiveBuffer.Bitmap );
+			Bitmap fullim = new Bitmap( cameraControl2.ImageActiveBuffer.Bitmap );
 			if( width == 0 || height == 0 || (width == cameraControl2.Width && height == cameraControl2.Height) )
 			{
 				return fullim;
 			}
-			Image full = (Image)fullim;
-			Image thumb;
-			thumb = full.GetThumbnailImage( width, height, null, IntPtr.Zero );
+			Image thumb = fullim.GetThumbnailImage( width, height, null, IntPtr.Zero );
 			fullim.Dispose();
 
 			return (Bitmap)thumb;
@@ -1851,7 +1849,7 @@ namespace VideoControl
 			// the inverse of BrightnessStepsToAbs. For example 0.00234 gives log base 1.1707 of
 			// 23.4, which is about 20. Zero or negative input returns step 1, so the logarithm is
 			// never taken of a non-positive value.
-			return( Convert.ToInt32( Math.Log( (double)(absVal*10000.0f), 1.1707 ) ) );
+			return( Convert.ToInt32( Math.Log( absVal*10000.0f, 1.1707 ) ) );
 		}
 		private float BrightnessStepsToAbs( int stepVal )
 		{
@@ -2225,8 +2223,8 @@ namespace VideoControl
 			dig = new DIGraphics( api );
 			dig.graphicscenterx = 0;
 			dig.graphicscentery = 0;
-			dig.boxx = (float)cameraControl2.LiveDisplayWidth;
-			dig.boxy = (float)cameraControl2.LiveDisplayHeight;
+			dig.boxx = cameraControl2.LiveDisplayWidth;
+			dig.boxy = cameraControl2.LiveDisplayHeight;
 
 			if( api != null )
 			{
@@ -2245,19 +2243,19 @@ namespace VideoControl
 			dig.GetOffsets( cameraControl2.Width, cameraControl2.Height, 
 				out offsetx, out offsety, out float offsetvx, out float offsetvy, -1, true );
 
-			float conversion = (float)api.hardware.MicronToPixel( 1.0f );
+			float conversion = api.hardware.MicronToPixel( 1.0f );
 			// Screen pixels to microns: 1 / (zoom * pixels per micron). For example zoom 2 and 2
 			// px/µm gives 0.25 µm per screen pixel, so x = 100 maps to 25 µm plus offsetx.
-			conversion = 1.0f/(((float)cameraControl2.LiveDisplayZoomFactor) * conversion);
-			float xadj = ((float)e.x * conversion) + offsetx;
-			float yadj = ((float)e.y * conversion) + offsety;
+			conversion = 1.0f/(cameraControl2.LiveDisplayZoomFactor * conversion);
+			float xadj = (e.x * conversion) + offsetx;
+			float yadj = (e.y * conversion) + offsety;
 
 			PointF p = new PointF( xadj, yadj );
 
 			// Right Mouse Down
 			object[] objs = new Object[2];
-			objs[0] = (object)e.x;
-			objs[1] = (object)e.y;
+			objs[0] = e.x;
+			objs[1] = e.y;
 
 			DrawingItems.DrawingItem itmin = null;
 			DrawingItems.DrawingItem itm = null;
@@ -2297,7 +2295,7 @@ namespace VideoControl
 						if( itm != null )
 						{
 							dig.DeselectAndSelectItems( g, i, itmindex2, 
-								(float)cameraControl2.LiveDisplayZoomFactor, cameraControl2.Width, cameraControl2.Height,
+								cameraControl2.LiveDisplayZoomFactor, cameraControl2.Width, cameraControl2.Height,
 								e.ModifierKeys == Keys.Control );
 
 							// Cut sequence items are always LCM-only, so the menu check is forced
@@ -2335,7 +2333,7 @@ namespace VideoControl
 					else if( itm != null )
 					{
 						dig.DeselectAndSelectItems( g, i, itmindex2, 
-							(float)cameraControl2.LiveDisplayZoomFactor, cameraControl2.Width, cameraControl2.Height,
+							cameraControl2.LiveDisplayZoomFactor, cameraControl2.Width, cameraControl2.Height,
 							e.ModifierKeys == Keys.Control );
 
 						if( itm.Primitive.Type == drawingPrimitiveTypes.cutsequence 
@@ -2394,7 +2392,7 @@ namespace VideoControl
 							if( itmin == itm )
 							{
 								dig.DeselectAndSelectItems( g, i, itmindex2, 
-									(float)cameraControl2.LiveDisplayZoomFactor,cameraControl2.Width, cameraControl2.Height,
+									cameraControl2.LiveDisplayZoomFactor,cameraControl2.Width, cameraControl2.Height,
 									e.ModifierKeys == Keys.Control );
 
 								FindDrawingItemNearLastPoint( CommonTypesParms.contextOperation.MoveIn, false );
@@ -2412,7 +2410,7 @@ namespace VideoControl
 				_drawTool == CommonTypesParms.drawingTool.Select )
 			{
                 dig.DeselectAndSelectItems( g, -1, -1, 
-                                (float)cameraControl2.LiveDisplayZoomFactor,cameraControl2.Width, cameraControl2.Height,
+                                cameraControl2.LiveDisplayZoomFactor,cameraControl2.Width, cameraControl2.Height,
 								e.ModifierKeys == Keys.Control );
 			}
 			
@@ -2452,7 +2450,7 @@ namespace VideoControl
 			}
 
 			dig.ProcessMouseDown( g, e.x, e.y, (int)e.Button,	_drawTool,
-				(float)cameraControl2.LiveDisplayZoomFactor, cameraControl2.Width, cameraControl2.Height );
+				cameraControl2.LiveDisplayZoomFactor, cameraControl2.Width, cameraControl2.Height );
 			ob.ReleaseGraphics( g );
 			g.Dispose();
 
@@ -2508,10 +2506,10 @@ namespace VideoControl
 			// double-click. It uses the offsets stored at mouse-down.
 			if( videoTimer.GetElapsedTime() < 0.4 )
 			{
-				float conversion = (float)api.hardware.MicronToPixel( 1.0f );
-				conversion = 1.0f/(((float)cameraControl2.LiveDisplayZoomFactor) * conversion);
-				float xadj = ((float)e.x * conversion) + offsetx;
-				float yadj = ((float)e.y * conversion) + offsety;
+				float conversion = api.hardware.MicronToPixel( 1.0f );
+				conversion = 1.0f/(cameraControl2.LiveDisplayZoomFactor * conversion);
+				float xadj = (e.x * conversion) + offsetx;
+				float yadj = (e.y * conversion) + offsety;
 
 				if( api.hardware.PulseIRLaser( xadj, yadj, 
 					api.captureGroup.cutCaptureSettings.IRPower, api.captureGroup.cutCaptureSettings.IRDuration ) == false )
@@ -2549,7 +2547,7 @@ namespace VideoControl
 			// Ctrl state comes from the static flag kept by the message filter and ProcessCmdKey,
 			// not from the event.
 			dig.ProcessMouseUp( g, ex, ey, ctrlKeyDown,	_drawTool,
-				(float)cameraControl2.LiveDisplayZoomFactor, cameraControl2.Width, cameraControl2.Height );
+				cameraControl2.LiveDisplayZoomFactor, cameraControl2.Width, cameraControl2.Height );
 
 			if( ShowLaserLocations )
 				DrawLocatedLasers(g);
@@ -2640,10 +2638,10 @@ namespace VideoControl
 			if( _drawTool == CommonTypesParms.drawingTool.Pan && e.Button == MouseButtons.Left && api != null )
 			{
 				// Zoom adjust mouse point changes
-				float convertxy = (float)api.hardware.MicronToPixel( 1.0f );
-				convertxy = 1.0f/(((float)cameraControl2.LiveDisplayZoomFactor) * convertxy);
-				float newx = (float)((lastPoint.X - e.x)  * convertxy);
-				float newy = (float)((lastPoint.Y - e.y)  * convertxy);
+				float convertxy = api.hardware.MicronToPixel( 1.0f );
+				convertxy = 1.0f/(cameraControl2.LiveDisplayZoomFactor * convertxy);
+				float newx = (lastPoint.X - e.x)  * convertxy;
+				float newy = (lastPoint.Y - e.y)  * convertxy;
 				string msg2;
 				api.hardware.MoveStageEx( newx, newy, out msg2 );
 
@@ -2661,7 +2659,7 @@ namespace VideoControl
 			dig.ProcessMouseMove( g, e.x, e.y, (int)e.Button, 
 				e.ModifierKeys == Keys.Control,
 				_drawTool,
-				(float)cameraControl2.LiveDisplayZoomFactor, cameraControl2.Width, cameraControl2.Height );
+				cameraControl2.LiveDisplayZoomFactor, cameraControl2.Width, cameraControl2.Height );
 
 			ob.ReleaseGraphics( g );
 			g.Dispose();
@@ -2713,7 +2711,7 @@ namespace VideoControl
 			// coordinates can be translated at the time of the move
 			dig.SetLastPoint( lastPoint );
 			dig.MoveObjectToCaptureGroup( g, groupindex,
-				(float)cameraControl2.LiveDisplayZoomFactor, cameraControl2.Width, cameraControl2.Height );
+				cameraControl2.LiveDisplayZoomFactor, cameraControl2.Width, cameraControl2.Height );
 
 			ob.ReleaseGraphics( g );
 			g.Dispose();
@@ -2888,7 +2886,7 @@ namespace VideoControl
 		/// </summary>
 		private void GetUpperAndLowerBounds( DrawingItems.DrawingItem di, float scalefactor, out float upperx, out float uppery, out float lowerx, out float lowery  )
 		{
-			float mult = api.hardware.MicronToPixel(1.0f) * (float)cameraControl2.LiveDisplayZoomFactor;
+			float mult = api.hardware.MicronToPixel(1.0f) * cameraControl2.LiveDisplayZoomFactor;
 			double doublevalue = di.Primitive.StartBoundary.X * mult;
 			// Construct logical values needed from actual mouse down/up points
 			doublevalue = Math.Ceiling(doublevalue);
@@ -2918,15 +2916,15 @@ namespace VideoControl
 		{
 			if( api != null )
 			{
-				float convert = (float)api.hardware.MicronToPixel( 1.0f );
-				convert = 1.0f/(((float)cameraControl2.LiveDisplayZoomFactor) * convert);
+				float convert = api.hardware.MicronToPixel( 1.0f );
+				convert = 1.0f/(cameraControl2.LiveDisplayZoomFactor * convert);
 				float videoconvert = api.hardware.MicronToPixel( 1.0f );
-				videoconvert *= ((float)cameraControl2.LiveDisplayZoomFactor);
+				videoconvert *= cameraControl2.LiveDisplayZoomFactor;
 				dig.GetOffsets( cameraControl2.Width, cameraControl2.Height, 
 					out offsetx, out offsety, out float offsetvx, out float offsetvy, -1, false );
 
-				float xadj = (float)((float)lastPoint.X * convert) + offsetx;
-				float yadj = (float)((float)lastPoint.Y * convert) + offsety;
+				float xadj = lastPoint.X * convert + offsetx;
+				float yadj = lastPoint.Y * convert + offsety;
 				PointF p = new PointF( xadj, yadj );
 
 				DrawingItems.DrawingItem itmin = null;
