@@ -128,14 +128,14 @@ namespace VideoControl
 		private TIS.Imaging.ICImagingControl cameraControl2;
 		private System.Windows.Forms.ToolTip toolTip1;
 		private System.ComponentModel.IContainer components;
-		private System.Windows.Forms.MenuItem menuItem1;
-		private System.Windows.Forms.MenuItem menuItem3;
-		private System.Windows.Forms.MenuItem menuItem5;
-		private System.Windows.Forms.MenuItem menuItem6;
-		private System.Windows.Forms.MenuItem menuItem7;
-		private System.Windows.Forms.MenuItem menuItem8;
-		private System.Windows.Forms.MenuItem menuItem9;
-		private System.Windows.Forms.MenuItem menuItem10;
+		private System.Windows.Forms.MenuItem menuItemObjectsDelObject;
+		private System.Windows.Forms.MenuItem menuItemObjectsMove;
+		private System.Windows.Forms.MenuItem menuItemObjectsToA;
+		private System.Windows.Forms.MenuItem menuItemObjectsToB;
+		private System.Windows.Forms.MenuItem menuItemObjectsToC;
+		private System.Windows.Forms.MenuItem menuItemObjectsToD;
+		private System.Windows.Forms.MenuItem menuItemObjectsCapture;
+		private System.Windows.Forms.MenuItem menuItemObjectsCut;
 
 		private System.Windows.Forms.MenuItem menuItemPan;
 		private System.Windows.Forms.MenuItem menuItemSelect;
@@ -143,7 +143,7 @@ namespace VideoControl
 		private System.Windows.Forms.MenuItem menuItemCircle;
 		private System.Windows.Forms.MenuItem menuItemEraser;
 
-		private System.Windows.Forms.MenuItem menuItem15;
+		private System.Windows.Forms.MenuItem menuItemObjectsPasteObject;
 		private System.Windows.Forms.MenuItem menuItemToolsSausage;
 		private System.Windows.Forms.MenuItem menuItemToolsSpots;
 
@@ -239,17 +239,17 @@ namespace VideoControl
 			this.menuItemEraser = new System.Windows.Forms.MenuItem();
 			this.menuItemToolsIRPosition = new System.Windows.Forms.MenuItem();
 			this.contextMenuObjects = new System.Windows.Forms.ContextMenu();
-			this.menuItem1 = new System.Windows.Forms.MenuItem();
+			this.menuItemObjectsDelObject = new System.Windows.Forms.MenuItem();
 			this.menuItemObjectsDelAllSpots = new System.Windows.Forms.MenuItem();
 			this.menuItemObjectsLcmOnly = new System.Windows.Forms.MenuItem();
-			this.menuItem3 = new System.Windows.Forms.MenuItem();
-			this.menuItem5 = new System.Windows.Forms.MenuItem();
-			this.menuItem6 = new System.Windows.Forms.MenuItem();
-			this.menuItem7 = new System.Windows.Forms.MenuItem();
-			this.menuItem8 = new System.Windows.Forms.MenuItem();
-			this.menuItem9 = new System.Windows.Forms.MenuItem();
-			this.menuItem10 = new System.Windows.Forms.MenuItem();
-			this.menuItem15 = new System.Windows.Forms.MenuItem();
+			this.menuItemObjectsMove = new System.Windows.Forms.MenuItem();
+			this.menuItemObjectsToA = new System.Windows.Forms.MenuItem();
+			this.menuItemObjectsToB = new System.Windows.Forms.MenuItem();
+			this.menuItemObjectsToC = new System.Windows.Forms.MenuItem();
+			this.menuItemObjectsToD = new System.Windows.Forms.MenuItem();
+			this.menuItemObjectsCapture = new System.Windows.Forms.MenuItem();
+			this.menuItemObjectsCut = new System.Windows.Forms.MenuItem();
+			this.menuItemObjectsPasteObject = new System.Windows.Forms.MenuItem();
 			this.menuItemObjectsIRPosition = new System.Windows.Forms.MenuItem();
 			this.contextMenuSpots = new System.Windows.Forms.ContextMenu();
 			this.menuItemSpotsDelObject = new System.Windows.Forms.MenuItem();
@@ -299,7 +299,7 @@ namespace VideoControl
 																							  this.menuItemEraser,
 																							  this.menuItemToolsPasteObject,
 																							  this.menuItemToolsIRPosition});
-			this.contextMenuTools.Popup += new System.EventHandler(this.contextMenu2_Popup);
+			this.contextMenuTools.Popup += new System.EventHandler(this.contextMenuTools_Popup);
 			// 
 			// menuItemPan
 			// 
@@ -358,20 +358,20 @@ namespace VideoControl
 			// contextMenuObjects
 			// 
 			this.contextMenuObjects.MenuItems.AddRange(new System.Windows.Forms.MenuItem[] {
-																							   this.menuItem1,
+																							   this.menuItemObjectsDelObject,
 																							   this.menuItemObjectsDelAllSpots,
 																							   this.menuItemObjectsLcmOnly,
-																							   this.menuItem3,
-																							   this.menuItem9,
-																							   this.menuItem10,
-																							   this.menuItem15,
+																							   this.menuItemObjectsMove,
+																							   this.menuItemObjectsCapture,
+																							   this.menuItemObjectsCut,
+																							   this.menuItemObjectsPasteObject,
 																							   this.menuItemObjectsIRPosition});
 			// 
-			// menuItem1
+			// menuItemObjectsDelObject
 			// 
-			this.menuItem1.Index = 0;
-			this.menuItem1.Text = "Delete Object(s)";
-			this.menuItem1.Click += new System.EventHandler(this.menuItem1_Click);
+			this.menuItemObjectsDelObject.Index = 0;
+			this.menuItemObjectsDelObject.Text = "Delete Object(s)";
+			this.menuItemObjectsDelObject.Click += new System.EventHandler(this.menuItemObjectsDelObject_Click);
 			// 
 			// menuItemObjectsDelAllSpots
 			// 
@@ -386,57 +386,57 @@ namespace VideoControl
 			this.menuItemObjectsLcmOnly.Text = "LCM Only";
 			this.menuItemObjectsLcmOnly.Click += new System.EventHandler(this.menuItemObjectsLCMOnly_Click);
 			// 
-			// menuItem3
+			// menuItemObjectsMove
 			// 
-			this.menuItem3.Index = 3;
-			this.menuItem3.MenuItems.AddRange(new System.Windows.Forms.MenuItem[] {
-																					  this.menuItem5,
-																					  this.menuItem6,
-																					  this.menuItem7,
-																					  this.menuItem8});
-			this.menuItem3.Text = "Move Object(s) To Capture Group";
+			this.menuItemObjectsMove.Index = 3;
+			this.menuItemObjectsMove.MenuItems.AddRange(new System.Windows.Forms.MenuItem[] {
+																					  this.menuItemObjectsToA,
+																					  this.menuItemObjectsToB,
+																					  this.menuItemObjectsToC,
+																					  this.menuItemObjectsToD});
+			this.menuItemObjectsMove.Text = "Move Object(s) To Capture Group";
 			// 
-			// menuItem5
+			// menuItemObjectsToA
 			// 
-			this.menuItem5.Index = 0;
-			this.menuItem5.Text = "A";
-			this.menuItem5.Click += new System.EventHandler(this.menuItem5_Click);
+			this.menuItemObjectsToA.Index = 0;
+			this.menuItemObjectsToA.Text = "A";
+			this.menuItemObjectsToA.Click += new System.EventHandler(this.menuItemObjectsToA_Click);
 			// 
-			// menuItem6
+			// menuItemObjectsToB
 			// 
-			this.menuItem6.Index = 1;
-			this.menuItem6.Text = "B";
-			this.menuItem6.Click += new System.EventHandler(this.menuItem6_Click);
+			this.menuItemObjectsToB.Index = 1;
+			this.menuItemObjectsToB.Text = "B";
+			this.menuItemObjectsToB.Click += new System.EventHandler(this.menuItemObjectsToB_Click);
 			// 
-			// menuItem7
+			// menuItemObjectsToC
 			// 
-			this.menuItem7.Index = 2;
-			this.menuItem7.Text = "C";
-			this.menuItem7.Click += new System.EventHandler(this.menuItem7_Click);
+			this.menuItemObjectsToC.Index = 2;
+			this.menuItemObjectsToC.Text = "C";
+			this.menuItemObjectsToC.Click += new System.EventHandler(this.menuItemObjectsToC_Click);
 			// 
-			// menuItem8
+			// menuItemObjectsToD
 			// 
-			this.menuItem8.Index = 3;
-			this.menuItem8.Text = "D";
-			this.menuItem8.Click += new System.EventHandler(this.menuItem8_Click);
+			this.menuItemObjectsToD.Index = 3;
+			this.menuItemObjectsToD.Text = "D";
+			this.menuItemObjectsToD.Click += new System.EventHandler(this.menuItemObjectsToD_Click);
 			// 
-			// menuItem9
+			// menuItemObjectsCapture
 			// 
-			this.menuItem9.Index = 4;
-			this.menuItem9.Text = "IR Capture Object(s)";
-			this.menuItem9.Click += new System.EventHandler(this.menuItem9_Click);
+			this.menuItemObjectsCapture.Index = 4;
+			this.menuItemObjectsCapture.Text = "IR Capture Object(s)";
+			this.menuItemObjectsCapture.Click += new System.EventHandler(this.menuItemObjectsCapture_Click);
 			// 
-			// menuItem10
+			// menuItemObjectsCut
 			// 
-			this.menuItem10.Index = 5;
-			this.menuItem10.Text = "UV Cut Object(s)";
-			this.menuItem10.Click += new System.EventHandler(this.menuItem10_Click);
+			this.menuItemObjectsCut.Index = 5;
+			this.menuItemObjectsCut.Text = "UV Cut Object(s)";
+			this.menuItemObjectsCut.Click += new System.EventHandler(this.menuItemObjectsCut_Click);
 			// 
-			// menuItem15
+			// menuItemObjectsPasteObject
 			// 
-			this.menuItem15.Index = 6;
-			this.menuItem15.Text = "Paste Selected Object(s)";
-			this.menuItem15.Click += new System.EventHandler(this.menuItem15_Click);
+			this.menuItemObjectsPasteObject.Index = 6;
+			this.menuItemObjectsPasteObject.Text = "Paste Selected Object(s)";
+			this.menuItemObjectsPasteObject.Click += new System.EventHandler(this.menuItemObjectsPasteObject_Click);
 			// 
 			// menuItemObjectsIRPosition
 			// 
@@ -537,7 +537,7 @@ namespace VideoControl
 			this.Controls.Add(this.cameraControl2);
 			this.Name = "UserControlICImaging";
 			this.Size = new System.Drawing.Size(1024, 768);
-			this.Load += new System.EventHandler(this.UserControlVideoControl1_Load);
+			this.Load += new System.EventHandler(this.UserControlICImaging_Load);
 			this.DragLeave += new System.EventHandler(this.UserControlICImaging_DragLeave);
 			this.KeyUp += new System.Windows.Forms.KeyEventHandler(this.UserControlICImaging_KeyUp);
 			this.KeyDown += new System.Windows.Forms.KeyEventHandler(this.UserControlICImaging_KeyDown);
@@ -2121,7 +2121,7 @@ namespace VideoControl
 		/// after the cursors and the message filter, so the filter must not reach dig before this
 		/// point.
 		/// </summary>
-		private void UserControlVideoControl1_Load(object sender, System.EventArgs e)
+		private void UserControlICImaging_Load(object sender, System.EventArgs e)
 		{
 			// Start the timers
 			videoTimer.Start();
@@ -2674,24 +2674,24 @@ namespace VideoControl
 		#endregion
 
 		#region Drawing Items
-		private void menuItem1_Click(object sender, System.EventArgs e)
+		private void menuItemObjectsDelObject_Click(object sender, System.EventArgs e)
 		{
 			// Delete already selected items including selection beyond visual range
 			FindDrawingItemNearLastPoint( CommonTypesParms.contextOperation.Delete, true );
 		}
-		private void menuItem5_Click(object sender, System.EventArgs e)
+		private void menuItemObjectsToA_Click(object sender, System.EventArgs e)
 		{
 			MoveObjectToCaptureGroup( 0 );
 		}
-		private void menuItem6_Click(object sender, System.EventArgs e)
+		private void menuItemObjectsToB_Click(object sender, System.EventArgs e)
 		{
 			MoveObjectToCaptureGroup( 1 );
 		}
-		private void menuItem7_Click(object sender, System.EventArgs e)
+		private void menuItemObjectsToC_Click(object sender, System.EventArgs e)
 		{
 			MoveObjectToCaptureGroup( 2 );
 		}
-		private void menuItem8_Click(object sender, System.EventArgs e)
+		private void menuItemObjectsToD_Click(object sender, System.EventArgs e)
 		{
 			MoveObjectToCaptureGroup( 3 );
 		}
@@ -2716,15 +2716,15 @@ namespace VideoControl
 			ob.ReleaseGraphics( g );
 			g.Dispose();
 		}
-		private void menuItem9_Click(object sender, System.EventArgs e)
+		private void menuItemObjectsCapture_Click(object sender, System.EventArgs e)
 		{
 			FindDrawingItemNearLastPoint( CommonTypesParms.contextOperation.CaptureObject, true );
 		}
-		private void menuItem10_Click(object sender, System.EventArgs e)
+		private void menuItemObjectsCut_Click(object sender, System.EventArgs e)
 		{
 			FindDrawingItemNearLastPoint( CommonTypesParms.contextOperation.CutObject, true );
 		}
-		private void menuItem15_Click(object sender, System.EventArgs e)
+		private void menuItemObjectsPasteObject_Click(object sender, System.EventArgs e)
 		{
 			FindDrawingItemNearLastPoint( CommonTypesParms.contextOperation.PasteItemToGroup, true );
 		}
@@ -2750,7 +2750,7 @@ namespace VideoControl
 		#endregion
 
 		#region Context Menu 2 - Drawing Tools
-		private void contextMenu2_Popup(object sender, System.EventArgs e)
+		private void contextMenuTools_Popup(object sender, System.EventArgs e)
 		{
 		}
 		private void menuItemPan_Click(object sender, System.EventArgs e)
