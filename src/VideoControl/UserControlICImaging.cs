@@ -3053,8 +3053,6 @@ namespace VideoControl
     								GetUpperAndLowerBounds( itmin, convert, out ux, out uy, out lx, out ly );
 
 									// Cut
-    								float dashedItemLen = 0.0f;
-									float dashedItemSkip = 0.0f;
 									CommonTypesParms.materialType type = api.GetActiveSlidesType();
 									
 									// Phoney material types when no caps on slide... use full cut only
@@ -3063,11 +3061,8 @@ namespace VideoControl
 										type = CommonTypesParms.materialType.airOnly;
 									}
 
-									float dashcontrol = ( type == CommonTypesParms.materialType.airOnly ) ? 0.0f : api.captureGroup.cutCaptureSettings.DashedCutLength;
-									float skipcontrol = ( type == CommonTypesParms.materialType.airOnly ) ? 0.0f : api.captureGroup.cutCaptureSettings.DashedSkipLength;
-
-									dashedItemLen = dashcontrol;
-									dashedItemSkip = skipcontrol;
+									float dashedItemLen = ( type == CommonTypesParms.materialType.airOnly ) ? 0.0f : api.captureGroup.cutCaptureSettings.DashedCutLength;
+									float dashedItemSkip = ( type == CommonTypesParms.materialType.airOnly ) ? 0.0f : api.captureGroup.cutCaptureSettings.DashedSkipLength;
 									float currentStageSpeed = api.hardware.GetStageSpeed();
 									int slide;
 									string errmsg;
